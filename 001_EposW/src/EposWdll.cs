@@ -47,7 +47,7 @@ namespace EposW
                 }
                 else if (codePage.ToLower() == "utf8" || codePage.ToLower() == "utf-8")
                 {
-                    iso = Encoding.GetEncoding("utf8");
+                    iso = Encoding.GetEncoding("utf-8");
                 }
             }
 

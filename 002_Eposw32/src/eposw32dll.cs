@@ -58,7 +58,7 @@ namespace Eposw32
                 }
                 else if(configData.ToLower()=="utf8" || configData.ToLower()=="utf-8")
                 {
-                    iso = Encoding.GetEncoding("utf8");
+                    iso = Encoding.GetEncoding("utf-8");
                 }
             }
             // A failed Init is swallowed and reported as 0.
