@@ -57,6 +57,7 @@ public class BridgeTests
     {
         var epos = new EposWdll();
         Assert.Equal(0, epos.StartLibProc());
+        Assert.Equal(9000, Send(epos.EasyposWrite, new string('A', 9000)));
         Assert.Equal(5, Send(epos.EasyposWrite, "HELLO"));
         Assert.Equal("HELLO", Reply(epos.EasyposRead));
         Assert.Equal(CR, epos.EasyposRead());
@@ -66,6 +67,7 @@ public class BridgeTests
     public void Eposw32_StartsSendsATnLineWithEscAndReadsTheReplyBack()
     {
         Assert.Equal(0, EposW32dll.StartLibProc());
+        Assert.Equal(9000, Send(EposW32dll.SellafenWrite, "TN;" + new string('A', 8997)));
         Assert.Equal(6, Send(EposW32dll.SellafenWrite, "TN;A\u001bB"));
         Assert.Equal("TN;A\u001bB", Reply(EposW32dll.SellafenRead));
         Assert.Equal(CR, EposW32dll.SellafenRead());

@@ -75,6 +75,9 @@ namespace EposW
                     // CR ends a line; only bytes before it are decoded with the configured code
                     // page, and the CR itself is not included.
                     string Text = iso.GetString(In, 0x00, InPt);
+                    // The line starts over before the device call, so a failed call leaves
+                    // nothing behind for the next line.
+                    InPt = 0x00;
 
                     q = dll.LoadLine(Text);
                     if (!String.IsNullOrEmpty(dll.IV))
@@ -84,8 +87,6 @@ namespace EposW
                         InfoData = System.Text.Encoding.Default.GetBytes(dll.IV);
                         InfoPt = 0;
                     }
-
-                    InPt = 0x00;
                 }
                 else
                 {
@@ -96,12 +97,12 @@ namespace EposW
                         return (0);
                     }
 
-                    // No bounds check here: a line longer than 8 KB throws, the catch swallows it,
-                    // and the byte is lost until ESC or CR resets.
+                    // A line longer than the buffer doubles it, so no byte is lost.
+                    if (InPt == In.Length) Array.Resize(ref In, In.Length * 2);
                     In[InPt++] = B;
                 }
             }
-            catch { }
+            catch { return (-1); }
             return ((Int16)q);
         }
 

@@ -93,6 +93,7 @@ namespace Eposw32
                 {
                     if (InPt >= 3 && In[0] == 84 && In[1] == 78 && In[2] == 59)
                     {
+                        if (InPt == In.Length) Array.Resize(ref In, In.Length * 2);
                         In[InPt++] = B;
                     }
                     else
@@ -103,6 +104,9 @@ namespace Eposw32
                     // CR ends a line; it is decoded with the code page from StartLibProc and CR
                     // itself is not passed on.
                     var s=iso.GetString(In, 0, InPt);
+                    // The buffer is reset before the device call, so a throwing LoadLine leaves
+                    // nothing behind for the next line.
+                    InPt = 0;
                     lRC = dll.LoadLine(s);
                     if (!String.IsNullOrEmpty(dll.IV))
                     {
@@ -111,9 +115,6 @@ namespace Eposw32
                         InfoData = Encoding.Default.GetBytes(dll.IV);
                         InfoPt = 0;
                     }
-                    // The buffer is reset only after the device call, so a throwing LoadLine
-                    // leaves the line in place to be extended.
-                    InPt = 0;
                 }
                 else
                 {
@@ -121,13 +122,14 @@ namespace Eposw32
                     // being stored.
                     if (InPt == 0 && B == ';')
                         return 0;
-                    // No bound check: more than 8192 bytes without CR overflows In; the exception
-                    // is swallowed and the byte is lost.
+                    // A line longer than the buffer doubles it, so no byte is lost.
+                    if (InPt == In.Length) Array.Resize(ref In, In.Length * 2);
                     In[InPt++] = B;
                 }
             }
             catch
             {
+                return -1;
             }
             return (Int16)lRC;
         }
