@@ -62,7 +62,7 @@ namespace EposW
 
         public short EasyposWrite(byte B)
         {
-            uint q = 0;
+            uint lRC = 0;
 
             try
             {
@@ -79,7 +79,7 @@ namespace EposW
                     // nothing behind for the next line.
                     InPt = 0x00;
 
-                    q = dll.LoadLine(Text);
+                    lRC = dll.LoadLine(Text);
                     if (!String.IsNullOrEmpty(dll.IV))
                     {
                         // Reply bytes always use the system default encoding, not the configured
@@ -103,7 +103,7 @@ namespace EposW
                 }
             }
             catch { return (-1); }
-            return ((Int16)q);
+            return ((Int16)lRC);
         }
 
         public short EasyposWriteW(Int16 B)

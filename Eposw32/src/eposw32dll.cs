@@ -184,11 +184,11 @@ namespace Eposw32
         {
             string returnValue = "";
             string filename = "eKasa.config";
-            var filePathB1 = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "eKasa.config");
+            var assemblyFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "eKasa.config");
             string configFile = "";
             // The file beside this assembly wins over one in the working directory.
-            if (File.Exists(filePathB1))
-                configFile = filePathB1;
+            if (File.Exists(assemblyFilePath))
+                configFile = assemblyFilePath;
             else
                 if (File.Exists(filename))
                     configFile = filename;
