@@ -124,8 +124,7 @@ namespace EposW
                 {
                     if (InfoData.Count() > InfoPt)
                     {
-                        byte R = InfoData[InfoPt++];
-                        return (R);
+                        return (InfoData[InfoPt++]);
                     }
 
                     InfoPt = 0;

@@ -153,9 +153,7 @@ namespace Eposw32
             {
                 if (InfoData != null && InfoPt < InfoData.Count() && InfoPt >= 0)
                 {
-                    var b = InfoData[InfoPt];
-                    InfoPt++;
-                    return b;
+                    return InfoData[InfoPt++];
                 }
                 else
                 {
@@ -184,7 +182,7 @@ namespace Eposw32
         {
             string returnValue = "";
             string filename = "eKasa.config";
-            var assemblyFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "eKasa.config");
+            var assemblyFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), filename);
             string configFile = "";
             // The file beside this assembly wins over one in the working directory.
             if (File.Exists(assemblyFilePath))
